@@ -89,7 +89,7 @@ namespace RentaVo.App.Views
             var progress = new Progress<string>(text => StatusText.Text = text);
             try
             {
-                string launcher = await Installer.InstallAsync(choices, progress);
+                string launcher = await Installer.InstallAsync(choices, progress, System.Threading.CancellationToken.None);
                 StatusText.Text = "RentaVo is installed. Opening it...";
 
                 var info = new System.Diagnostics.ProcessStartInfo(launcher) { UseShellExecute = true, WorkingDirectory = Installer.InstallFolder };

@@ -18,3 +18,6 @@ public sealed class TutorialStep
     public string Heading { get; }
     public string Body { get; }
 }
+
+/// <summary>The page of the main window that a help topic can open.</summary>
+public enum TutorialDestination { None, Convert, Upload }

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using RentaVo.App.Internal;
 using RentaVo.Core.Updates;
 
 namespace RentaVo.App.Views
