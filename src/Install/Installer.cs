@@ -300,9 +300,9 @@ public static class Installer {
         if (path.Split(Path.DirectorySeparatorChar).Length < 3) return false;
         string? root = Platform.TestRoot;
         if (root is not null && path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return true;
-        // Outside the test root a folder qualifies only if its path contains "Seldedex", in any
+        // Outside the test root a folder qualifies only if its path contains "RentaVo", in any
         // case.
-        return path.IndexOf("Seldedex", StringComparison.OrdinalIgnoreCase) >= 0;
+        return path.IndexOf("RentaVo", StringComparison.OrdinalIgnoreCase) >= 0;
     }
     private static Version LauncherVersion(string path) { try { return Version.TryParse(FileVersionInfo.GetVersionInfo(path).FileVersion, out Version? version) ? version : new Version(0, 0); } catch { return new Version(0, 0); } }
     /// <summary>
