@@ -58,11 +58,13 @@ public class ConversionTests
     [Fact]
     public async Task ALimitFarBelowAPlainEncodeStillGivesAFileUnderIt()
     {
-        string input = Clip("busy.mp4", "testsrc2=size=1280x720:rate=30,noise=alls=80:allf=t", 10);
+        // Noise costs so many bits that the first encode of this clip comes out over 0.05 MB.
+        string input = Clip("busy.mp4", "testsrc2=size=640x360:rate=30,noise=alls=80:allf=t", 2);
         string output = Path.Combine(Scratch("limit"), "small.mp4");
         var stages = new List<string>();
-        ConversionResult result = await Convert(input, output, megabytes: 1, progress: new SyncProgress(p => stages.Add(p.Message)));
-        Assert.InRange(result.SizeBytes, 1, 999_999);
+        ConversionResult result = await Convert(input, output, megabytes: 0.05, progress: new SyncProgress(p => stages.Add(p.Message)));
+        Assert.InRange(result.SizeBytes, 1, 49_999);
+        Assert.Contains(stages, stage => stage.StartsWith("Making the video smaller", StringComparison.Ordinal));
         Assert.Equal(result.SizeBytes, new FileInfo(output).Length);
 
         string tiny = Path.Combine(Path.GetDirectoryName(output)!, "tiny.mp4");
@@ -88,7 +90,7 @@ public class ConversionTests
     [Fact]
     public async Task CancellingStopsFfmpegAndLeavesNoFile()
     {
-        string input = Clip("long.mp4", "testsrc2=size=1280x720:rate=30", 60);
+        string input = Clip("long.mp4", "testsrc2=size=640x360:rate=30", 30);
         string folder = Scratch("cancel");
         string output = Path.Combine(folder, "cancelled.mp4");
         using var cancel = new CancellationTokenSource();

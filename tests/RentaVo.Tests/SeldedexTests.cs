@@ -26,8 +26,6 @@ public sealed class SeldedexTests : IAsyncDisposable
         await _site.DisposeAsync();
     }
 
-    private static SeldedexClient NewClient(string sessionFile) => new(sessionFile);
-
     [AvaloniaFact]
     public async Task UploadPageSendsTheVideoWithItsDetails()
     {
@@ -57,17 +55,17 @@ public sealed class SeldedexTests : IAsyncDisposable
     public async Task SignInKeepsTheSessionButNotThePasswordAndSignOutForgetsIt()
     {
         string file = Path.Combine(Scratch("session"), "session.dat");
-        SeldedexClient client = NewClient(file);
+        SeldedexClient client = new SeldedexClient(file);
         Assert.False(await client.SignInAsync("ada", "wrong"));
         Assert.False(File.Exists(file));
         Assert.True(await client.SignInAsync("ada", "lovelace"));
         Assert.DoesNotContain("lovelace", File.ReadAllText(file));
 
-        SeldedexClient restarted = NewClient(file);
+        SeldedexClient restarted = new SeldedexClient(file);
         Assert.True(await restarted.IsSignedInAsync(CancellationToken.None));
         Assert.Equal("ada", restarted.Username);
         restarted.SignOut();
-        Assert.False(await NewClient(file).IsSignedInAsync(CancellationToken.None));
+        Assert.False(await new SeldedexClient(file).IsSignedInAsync(CancellationToken.None));
     }
 
     [Fact]
@@ -75,10 +73,10 @@ public sealed class SeldedexTests : IAsyncDisposable
     {
         string file = Path.Combine(Scratch("stale"), "session.dat");
         File.WriteAllText(file, "{\"username\":\"ada\",\"session\":\"forgotten\"}");
-        await Assert.ThrowsAsync<SeldedexSignInRequiredException>(() => NewClient(file).UploadAsync(
+        await Assert.ThrowsAsync<SeldedexSignInRequiredException>(() => new SeldedexClient(file).UploadAsync(
             Clip("upload.mp4", "testsrc=size=320x240:rate=30", 1), new UploadDetails { Title = "x", CategoryId = "24" }, null, CancellationToken.None));
         Assert.Empty(Directory.GetDirectories(_uploads));
-        SeldedexClient client = NewClient(file);
+        SeldedexClient client = new SeldedexClient(file);
         Assert.False(await client.IsSignedInAsync(CancellationToken.None));
         Assert.Null(client.Username);
         Assert.False(File.Exists(file));
