@@ -119,9 +119,7 @@ public sealed class ConversionEngine
         }
 
         progress?.Report(new ConversionProgress(stage + "...", 0));
-        ConversionLog.Write(Path.GetFileName(_tools.Ffmpeg) + " " + string.Join(" ", arguments));
-        ToolResult result = await ToolRunner.RunAsync(_tools.Ffmpeg, arguments, Path.GetDirectoryName(output)!, token, OnLine).ConfigureAwait(false);
-        ConversionLog.Write("exit " + result.ExitCode + (result.StandardError.Length > 0 ? ": " + result.StandardError.Trim() : string.Empty));
+        ToolResult result = await ConversionLog.RunAsync(_tools.Ffmpeg, arguments, Path.GetDirectoryName(output)!, token, OnLine).ConfigureAwait(false);
         if (result.ExitCode != 0 || !File.Exists(output))
         {
             string reason = result.StandardError.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).LastOrDefault() ?? "exit code " + result.ExitCode;

@@ -29,6 +29,15 @@ public static class ConversionLog
         if (path == null) return;
         try { File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + text + Environment.NewLine); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
+
+    /// <summary>Runs a tool through ToolRunner, writing its command and outcome here.</summary>
+    internal static async Task<ToolResult> RunAsync(string tool, IEnumerable<string> arguments, string folder, CancellationToken token, Action<string>? outputLine = null)
+    {
+        Write(tool + " " + string.Join(" ", arguments));
+        ToolResult result = await ToolRunner.RunAsync(tool, arguments, folder, token, outputLine).ConfigureAwait(false);
+        Write("exit " + result.ExitCode + (result.StandardError.Length > 0 ? ": " + result.StandardError.Trim() : string.Empty));
+        return result;
+    }
 }
 
 public sealed class MediaInfo

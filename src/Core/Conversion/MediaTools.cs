@@ -8,7 +8,7 @@ public static class MediaTools
 {
     public static async Task<MediaInfo> ProbeAsync(ToolPaths tools, string path, CancellationToken token)
     {
-        ToolResult result = await Run(tools.Ffprobe, new[] { "-v", "error", "-print_format", "json", "-show_format", "-show_streams", path }, token).ConfigureAwait(false);
+        ToolResult result = await ConversionLog.RunAsync(tools.Ffprobe, new[] { "-v", "error", "-print_format", "json", "-show_format", "-show_streams", path }, Path.GetTempPath(), token).ConfigureAwait(false);
         JObject document;
         try { document = JObject.Parse(result.StandardOutput); }
         catch (Newtonsoft.Json.JsonException) { document = new JObject(); }
@@ -39,8 +39,8 @@ public static class MediaTools
         string folder = Path.Combine(Path.GetTempPath(), "RentaVo");
         Directory.CreateDirectory(folder);
         string frame = Path.Combine(folder, "frame-" + Guid.NewGuid().ToString("N")[..8] + ".png");
-        ToolResult result = await Run(tools.Ffmpeg, new[] { "-hide_banner", "-loglevel", "error", "-ss", Math.Max(0, seconds).ToString("0.###", CultureInfo.InvariantCulture),
-            "-i", path, "-frames:v", "1", "-y", frame }, token).ConfigureAwait(false);
+        ToolResult result = await ConversionLog.RunAsync(tools.Ffmpeg, new[] { "-hide_banner", "-loglevel", "error", "-ss", Math.Max(0, seconds).ToString("0.###", CultureInfo.InvariantCulture),
+            "-i", path, "-frames:v", "1", "-y", frame }, Path.GetTempPath(), token).ConfigureAwait(false);
         if (result.ExitCode != 0 || !File.Exists(frame))
         {
             try { File.Delete(frame); } catch (IOException) { }
@@ -54,14 +54,6 @@ public static class MediaTools
     {
         int restored = (int)Math.Round(height * 4.0 / 3.0 / 2.0) * 2;
         return displayWidth > restored ? restored : displayWidth;
-    }
-
-    private static async Task<ToolResult> Run(string tool, string[] arguments, CancellationToken token)
-    {
-        ConversionLog.Write(Path.GetFileName(tool) + " " + string.Join(" ", arguments));
-        ToolResult result = await ToolRunner.RunAsync(tool, arguments, Path.GetTempPath(), token).ConfigureAwait(false);
-        ConversionLog.Write("exit " + result.ExitCode);
-        return result;
     }
 
     /// <summary>"16:9" gives 1.777..., "0:1", "N/A" and nothing give 0.</summary>

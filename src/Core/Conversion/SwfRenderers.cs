@@ -33,14 +33,12 @@ public sealed class RuffleRenderer : ISwfRenderer
         string frames = Path.Combine(Path.GetDirectoryName(videoPath)!, "frames");
         Directory.CreateDirectory(frames);
         string[] arguments = { "--frames", Math.Max(1, header.FrameCount).ToString(CultureInfo.InvariantCulture), swfPath, frames };
-        ConversionLog.Write(Exporter + " " + string.Join(" ", arguments));
-        ToolResult exported = await ToolRunner.RunAsync(Exporter, arguments, frames, token).ConfigureAwait(false);
-        ConversionLog.Write("exit " + exported.ExitCode);
+        ToolResult exported = await ConversionLog.RunAsync(Exporter, arguments, frames, token).ConfigureAwait(false);
         if (exported.ExitCode != 0 || !File.Exists(Path.Combine(frames, "0.png")))
             throw new InvalidOperationException("Ruffle could not play " + Path.GetFileName(swfPath) + ". " + exported.StandardError.Trim());
 
         string rate = (header.FrameRate > 0 ? header.FrameRate : 24).ToString("0.###", CultureInfo.InvariantCulture);
-        ToolResult joined = await ToolRunner.RunAsync(_tools.Ffmpeg, new[] { "-hide_banner", "-loglevel", "error", "-y", "-framerate", rate,
+        ToolResult joined = await ConversionLog.RunAsync(_tools.Ffmpeg, new[] { "-hide_banner", "-loglevel", "error", "-y", "-framerate", rate,
             "-i", Path.Combine(frames, "%d.png"), "-c:v", "ffv1", videoPath }, frames, token).ConfigureAwait(false);
         if (joined.ExitCode != 0)
             throw new InvalidOperationException("The frames of " + Path.GetFileName(swfPath) + " could not be joined. " + joined.StandardError.Trim());
@@ -57,9 +55,7 @@ public sealed class SwivelRenderer : ISwfRenderer
 
     public async Task RenderAsync(string swfPath, string videoPath, CancellationToken token)
     {
-        ConversionLog.Write(Program + " " + swfPath + " " + videoPath);
-        ToolResult result = await ToolRunner.RunAsync(Program, new[] { swfPath, videoPath }, Path.GetDirectoryName(Program)!, token).ConfigureAwait(false);
-        ConversionLog.Write("exit " + result.ExitCode);
+        ToolResult result = await ConversionLog.RunAsync(Program, new[] { swfPath, videoPath }, Path.GetDirectoryName(Program)!, token).ConfigureAwait(false);
         if (result.ExitCode != 0 || !File.Exists(videoPath))
             throw new InvalidOperationException("Swivel could not play " + Path.GetFileName(swfPath) + ".");
     }

@@ -66,12 +66,13 @@ public static class UpdateService
         try
         {
             List<ReleaseFile> files = Wanted(release, root).ToList();
-            long total = files.Where(file => !Matches(Path.Combine(root, file.Path), file)).Sum(file => file.Size), done = 0;
+            HashSet<ReleaseFile> unchanged = files.Where(file => Matches(Path.Combine(root, file.Path), file)).ToHashSet();
+            long total = files.Except(unchanged).Sum(file => file.Size), done = 0;
             foreach (ReleaseFile file in files)
             {
                 string target = Path.Combine(partial, file.Path);
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                if (Matches(Path.Combine(root, file.Path), file))
+                if (unchanged.Contains(file))
                     File.Copy(Path.Combine(root, file.Path), target);
                 else
                     await DownloadAsync(release, file, target, count => progress?.Report(new UpdateProgress(done += count, total)), token).ConfigureAwait(false);
