@@ -200,7 +200,7 @@ public static class Installer {
         } else {
             string? installed = OriginalProgramFolder(); if (installed is not null) folders.Add(installed);
             if (Platform.IsLinux) {
-                string desktopFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), ".local", "share", "applications", "rentavo.desktop");
+                string desktopFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "applications", "rentavo.desktop");
                 try { if (File.Exists(desktopFile)) File.Delete(desktopFile); } catch { }
             }
             ScheduleUnixRemoval(folders);

@@ -232,6 +232,8 @@ namespace RentaVo.App.Views
 
         private async void Uninstall_Click(object sender, RoutedEventArgs e)
         {
+            // Like Close, Uninstall waits for this window's own Apply to finish.
+            if (_working) return;
             string busy = _busyReason();
             if (busy != null)
             {

@@ -95,7 +95,10 @@ namespace RentaVo.App.Views
                 var info = new System.Diagnostics.ProcessStartInfo(launcher) { UseShellExecute = true, WorkingDirectory = Installer.InstallFolder };
                 // The Process returned by Start is disposed at once because only the launch
                 // matters; the installed copy keeps running after this window closes.
-                using (System.Diagnostics.Process.Start(info)) { }
+                // The copy is installed by now, so a failed start is told as that and not as a
+                // failed install.
+                try { using (System.Diagnostics.Process.Start(info)) { } }
+                catch (Exception ex) { await Dialogs.ShowAsync(this, "RentaVo is installed, but it could not be opened. " + ex.Message, "Install RentaVo"); }
                 Close();
             }
             catch (Exception ex)

@@ -138,8 +138,12 @@ public partial class UploadView : UserControl
         }
 
         // Login is checked after local validation, so an empty title or missing file never opens
-        // the login dialog.
-        if (!await AppServices.Seldedex.IsSignedInAsync(CancellationToken.None))
+        // the login dialog. When Seldedex can't be reached the user is told so, as the account
+        // refresh does.
+        bool signedIn;
+        try { signedIn = await AppServices.Seldedex.IsSignedInAsync(CancellationToken.None); }
+        catch (Exception) { await Dialogs.ShowAsync(Owner, "Seldedex could not be reached. Check your internet connection.", "RentaVo"); return; }
+        if (!signedIn)
         {
             if (!await new LoginWindow().ShowDialog<bool>(Owner)) return;
             ShowAccount(true);

@@ -28,7 +28,7 @@ public partial class VideoStillsWindow : Window
         Closed += (_, _) =>
         {
             // Cancelling first stops pending probe or extraction; a frame finished after this is
-            // never deleted.
+            // deleted by LoadAsync.
             _cancel.Cancel();
             foreach (var frame in _frames)
             {
@@ -53,6 +53,8 @@ public partial class VideoStillsWindow : Window
                 string frame = await Task.Run(() => MediaTools.ExtractFrameAsync(AppServices.Tools, _videoPath, seconds, _cancel.Token));
                 // Recorded before opening so the file is deleted on close even if decoding fails.
                 _frames.Add(frame);
+                // The window closed while this frame was taken, so its close handler has already run.
+                if (_cancel.IsCancellationRequested) { try { System.IO.File.Delete(frame); } catch { } return; }
                 // The stream is disposed once the bitmap is built from it.
                 using (var stream = System.IO.File.OpenRead(frame))
                     targets[i].Source = new Bitmap(stream);

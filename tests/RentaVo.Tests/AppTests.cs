@@ -42,4 +42,31 @@ public class AppTests
         Assert.True(Find<ConvertView>(window, "ConvertPage").IsVisible);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void UninstallTakesTheDesktopEntryFromTheHomeFolder()
+    {
+        string home = Scratch("home");
+        string entry = Path.Combine(home, ".local", "share", "applications", "rentavo.desktop");
+        Directory.CreateDirectory(Path.GetDirectoryName(entry)!);
+        File.WriteAllText(entry, "[Desktop Entry]\n");
+        string? realHome = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", home);
+        // A folder without the program, so the removal after the run leaves the test's own folder.
+        Environment.SetEnvironmentVariable("RENTAVO_ORIGIN", Scratch("origin"));
+        try
+        {
+            var window = new UninstallWindow();
+            window.Show();
+            Click(Find<Button>(window, "UninstallButton"));
+            Assert.Equal("RentaVo was uninstalled", Find<TextBlock>(window, "HeadingText").Text);
+            Assert.False(File.Exists(entry));
+            window.Close();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", realHome);
+            Environment.SetEnvironmentVariable("RENTAVO_ORIGIN", null);
+        }
+    }
 }

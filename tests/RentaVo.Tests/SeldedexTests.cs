@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Microsoft.AspNetCore.Builder;
 using RentaVo.App;
 using RentaVo.App.Views;
@@ -48,6 +49,11 @@ public sealed class SeldedexTests : IAsyncDisposable
         Assert.Contains("\"tags\":\"test pattern\"", details);
         Assert.Contains("\"category\":\"24\"", details);
         Assert.True(Find<Button>(page, "OpenVideoButton").IsVisible);
+
+        await _site.StopAsync();
+        Click(Find<Button>(page, "UploadButton"));
+        await Until(() => window.OwnedWindows.Any(dialog => dialog.GetLogicalDescendants().OfType<TextBlock>()
+            .Any(text => text.Text == "Seldedex could not be reached. Check your internet connection.")), 30);
         window.Close();
     }
 

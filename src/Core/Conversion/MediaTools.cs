@@ -39,8 +39,18 @@ public static class MediaTools
         string folder = Path.Combine(Path.GetTempPath(), "RentaVo");
         Directory.CreateDirectory(folder);
         string frame = Path.Combine(folder, "frame-" + Guid.NewGuid().ToString("N")[..8] + ".png");
-        ToolResult result = await ConversionLog.RunAsync(tools.Ffmpeg, new[] { "-hide_banner", "-loglevel", "error", "-ss", Math.Max(0, seconds).ToString("0.###", CultureInfo.InvariantCulture),
-            "-i", path, "-frames:v", "1", "-y", frame }, Path.GetTempPath(), token).ConfigureAwait(false);
+        ToolResult result;
+        // A frame that FFmpeg wrote just before the cancel is removed too.
+        try
+        {
+            result = await ConversionLog.RunAsync(tools.Ffmpeg, new[] { "-hide_banner", "-loglevel", "error", "-ss", Math.Max(0, seconds).ToString("0.###", CultureInfo.InvariantCulture),
+                "-i", path, "-frames:v", "1", "-y", frame }, Path.GetTempPath(), token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            try { File.Delete(frame); } catch (IOException) { }
+            throw;
+        }
         if (result.ExitCode != 0 || !File.Exists(frame))
         {
             try { File.Delete(frame); } catch (IOException) { }
