@@ -251,7 +251,7 @@ public static class Installer {
         string encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes(script.ToString()));
         string shell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe");
         if (!File.Exists(shell)) { ScheduleBatchRemoval(targets); return; }
-        ProcessStartInfo start = new(File.Exists(shell) ? shell : "powershell.exe", "-NoProfile -NonInteractive -ExecutionPolicy Bypass -WindowStyle Hidden -EncodedCommand " + encoded) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetTempPath() };
+        ProcessStartInfo start = new(shell, "-NoProfile -NonInteractive -ExecutionPolicy Bypass -WindowStyle Hidden -EncodedCommand " + encoded) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetTempPath() };
         using Process? _ = Process.Start(start);
     }
 
