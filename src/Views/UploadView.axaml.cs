@@ -152,7 +152,7 @@ public partial class UploadView : UserControl
         // The Tag strings are whole numbers, so parsing is not affected by decimal separators.
         // With no selection the limit falls back to 500.
         var sizeLimit = double.Parse((SizeBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "500");
-        var restoreOldSixteenByNine = RestoreBox.IsChecked == true;
+        var restoreFourByThree = RestoreBox.IsChecked == true;
         var details = new UploadDetails
         {
             Title = TitleBox.Text!.Trim(),
@@ -171,7 +171,7 @@ public partial class UploadView : UserControl
             // A temporary copy is made when the 4:3 option is on, the extension is outside the
             // direct list, or the file exceeds the chosen limit. The limit uses decimal megabytes,
             // so 500 allows up to 500,000,000 bytes.
-            if (restoreOldSixteenByNine || !DirectExtensions.Contains(Path.GetExtension(file!)) || new FileInfo(file!).Length > sizeLimit * 1_000_000)
+            if (restoreFourByThree || !DirectExtensions.Contains(Path.GetExtension(file!)) || new FileInfo(file!).Length > sizeLimit * 1_000_000)
             {
                 // An 8-character random suffix keeps repeated uploads of the same file from
                 // colliding. SuggestTitle strips "-seldedex" when a prepared file is reused.
@@ -187,7 +187,7 @@ public partial class UploadView : UserControl
                     OutputPath = temp,
                     Format = VideoFormat.Mp4,
                     MaximumMegabytes = sizeLimit,
-                    RestoreFourByThree = restoreOldSixteenByNine
+                    RestoreFourByThree = restoreFourByThree
                 };
                 await Task.Run(() => AppServices.CreateEngine().ConvertAsync(request, converting, _cancel.Token));
                 toSend = temp;
