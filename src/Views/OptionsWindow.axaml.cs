@@ -240,9 +240,7 @@ namespace RentaVo.App.Views
                 await Dialogs.ShowAsync(this, busy, "Uninstall RentaVo");
                 return;
             }
-            if (!await Dialogs.AskAsync(this,
-                "Uninstall RentaVo? This removes the program, its updates, its features, your Seldedex login and settings from this computer. Your own videos are not touched.",
-                "Uninstall RentaVo"))
+            if (!await Dialogs.AskAsync(this, UninstallWindow.Question, "Uninstall RentaVo"))
                 return;
 
             // On failure the app keeps running so the user can read the error; it shuts down only

@@ -293,7 +293,7 @@ public partial class UploadView : UserControl
     {
         var title = Path.GetFileNameWithoutExtension(path).Replace("-seldedex", string.Empty).Replace('_', ' ').Trim();
         // The title is cut to 60 characters to match the title box's MaxLength.
-        return title.Length <= 60 ? title : title[..60];
+        return title.Length <= UploadRules.TitleLength ? title : title[..UploadRules.TitleLength];
     }
     private static string DescribeTime(double seconds)
     {
